@@ -1,0 +1,20 @@
+using System.Net.Http.Json;
+using System.Security.Cryptography;
+using System.Text.Json;
+
+namespace LabLauncher;
+
+/// <summary>
+/// Describes the files to install; TotalBytes and FileCount are stored beside Files, not computed
+/// from it.
+/// </summary>
+public sealed class Manifest
+{
+    public int Schema { get; set; } = 1;
+    public string App { get; set; } = "";
+    public string Version { get; set; } = "";
+    public string Launch { get; set; } = "AILab.exe";
+    public long TotalBytes { get; set; }
+    public int FileCount { get; set; }
+    public List<ManifestFile> Files { get; set; } = new();
+}

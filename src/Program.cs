@@ -1,0 +1,16 @@
+using System.Net.Http.Json;
+using System.Security.Cryptography;
+using System.Text.Json;
+using LabLauncher;
+
+namespace LabLauncher;
+
+/// <summary>
+/// Remembered per local file so a matching Size and Mtime can reuse Sha256 without rehashing.
+/// </summary>
+public sealed class CacheEntry
+{
+    public long Size { get; set; }
+    public long Mtime { get; set; }
+    public string Sha256 { get; set; } = "";
+}
