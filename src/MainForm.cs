@@ -25,6 +25,7 @@ public sealed class MainForm : Form
     static readonly bool Auto = Args.Contains("--auto", StringComparer.OrdinalIgnoreCase);
 
     const string PubKeyHex = "7d39cd06b2970d20503eaa69afbca69c027502aba1f6e3a62195fd89b9c52ae5";
+    static readonly string KeyHex = (TestMode ? Arg("--pubkey") : null) ?? PubKeyHex;
     const string AppName = "AI Digital Human Lab";
     const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\AIDigitalHumanLab";
     const int Parallel = 8;
@@ -253,7 +254,7 @@ public sealed class MainForm : Form
     static bool Ed25519Ok(byte[] payload, byte[] sig)
     {
         var v = new Org.BouncyCastle.Crypto.Signers.Ed25519Signer();
-        v.Init(false, new Org.BouncyCastle.Crypto.Parameters.Ed25519PublicKeyParameters(System.Convert.FromHexString(PubKeyHex), 0));
+        v.Init(false, new Org.BouncyCastle.Crypto.Parameters.Ed25519PublicKeyParameters(System.Convert.FromHexString(KeyHex), 0));
         v.BlockUpdate(payload, 0, payload.Length);
         return v.VerifySignature(sig);
     }
@@ -379,8 +380,8 @@ public sealed class MainForm : Form
                     using var resp = await Http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct);
                     if (have > 0 && resp.StatusCode == HttpStatusCode.OK) throw new RangeIgnoredException();
                     resp.EnsureSuccessStatusCode();
-                    await using var net = await resp.Content.ReadAsStreamAsync(ct);
-                    await using var fs = new FileStream(part, FileMode.Append, FileAccess.Write, FileShare.None, 1 << 20, true);
+                    using var net = await resp.Content.ReadAsStreamAsync(ct);
+                    using var fs = new FileStream(part, FileMode.Append, FileAccess.Write, FileShare.None, 1 << 20, true);
                     var buf = new byte[1 << 20];
                     while (true)
                     {
@@ -416,7 +417,7 @@ public sealed class MainForm : Form
 
     async Task HashExisting(string path, IncrementalHash hash, CancellationToken ct, bool countProgress)
     {
-        await using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20, true);
+        using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20, true);
         var buf = new byte[1 << 20];
         int n;
         while ((n = await fs.ReadAsync(buf, ct)) > 0)

@@ -14,3 +14,17 @@ public sealed class CacheEntry
     public long Mtime { get; set; }
     public string Sha256 { get; set; } = "";
 }
+
+/// <summary>
+/// The start: one window, MainForm, which reads the command line itself.
+/// </summary>
+public static class Program
+{
+    [STAThread]
+    static void Main()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.Run(new MainForm());
+    }
+}
