@@ -15,7 +15,7 @@ namespace UpdateServer;
 
 /// <summary>
 /// Publishes a game folder as schema 2 (manifest.signed, blobs/&lt;sha256&gt;) or 1 (manifest.json with its .sig, the
-/// loose tree), and a launcher.signed where a launcher exe is given. Start and Stop may be called again.
+/// loose tree), and a launcher.signed where a launcher exe is given. It serves from Start until it is disposed.
 /// </summary>
 public sealed class Server : IDisposable
 {
@@ -122,8 +122,6 @@ public sealed class Server : IDisposable
             try { response.Close(); } catch (Exception) { }
         }
     }
-
-    public void Stop() { if (listener.IsListening) listener.Stop(); }
 
     public void Dispose() => listener.Close();
 }
