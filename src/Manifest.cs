@@ -1,7 +1,3 @@
-using System.Net.Http.Json;
-using System.Security.Cryptography;
-using System.Text.Json;
-
 namespace LabLauncher;
 
 /// <summary>
