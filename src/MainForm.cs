@@ -149,12 +149,12 @@ public sealed class MainForm : Form
         SetMode(Mode.Busy, "Checking for updates…", "");
         bar.Value = 0f;
 
-        if (await TrySelfUpdate(ct)) return;       // D5: new launcher found and reboot into it
+        if (await TrySelfUpdate(ct)) return;       // new launcher found and reboot into it
 
         try { manifest = await FetchManifest(ct); }
         catch (Exception ex)
         {
-            // D4: if the game is already installed, it can still be played offline.
+            // If the game is already installed, it can still be played offline.
             if (File.Exists(Path.Combine(installDir, "AILab.exe")))
                 SetMode(Mode.Offline, "Couldn't reach the update server — you can still play the installed version", ex.Message);
             else SetMode(Mode.Error, "Couldn't download the game manifest", ex.Message);
@@ -206,7 +206,7 @@ public sealed class MainForm : Form
             }
             var todo = need.ToList();
 
-            // D9: say how much and check space before downloading
+            // Say how much and check space before downloading
             bool first = todo.Count == manifest.Files.Count;
             if (todo.Count > 0)
             {
@@ -293,7 +293,7 @@ public sealed class MainForm : Form
                ?? throw new InvalidDataException("empty manifest");
     }
 
-    // ---------- self-update: the launcher fixes itself (requirement #2) ----------
+    // ---------- self-update: the launcher fixes itself ----------
     async Task<bool> TrySelfUpdate(CancellationToken outer)
     {
         if (Args.Contains("--no-self-update", StringComparer.OrdinalIgnoreCase)) return false;
@@ -433,7 +433,7 @@ public sealed class MainForm : Form
         cache[f.Path] = new CacheEntry { Size = fi.Length, Mtime = fi.LastWriteTimeUtc.Ticks, Sha256 = f.Sha256.ToLowerInvariant() };
     }
 
-    // ---------- disk cache (requirement #1: scan local, download only the difference) ----------
+    // ---------- disk cache (scan local, download only the difference) ----------
     string StatePath => Path.Combine(installDir, "launcher", "state.json");
 
     void LoadCache()
@@ -459,7 +459,7 @@ public sealed class MainForm : Form
         catch { }
     }
 
-    // D3: a loose .pak/.utoc/.ucas from another update would be mounted by the game
+    // A loose .pak/.utoc/.ucas from another update would be mounted by the game
     // and break the build. Remove what this version doesn't own.
     void CleanExtraneous()
     {
@@ -509,7 +509,7 @@ public sealed class MainForm : Form
         Close();
     }
 
-    // ---------- install state + Settings > Apps (D2, D8) ----------
+    // ---------- install state + Settings > Apps ----------
     static string? LoadInstallDir()
     {
         try { return JsonDocument.Parse(File.ReadAllText(ConfigPath)).RootElement.GetProperty("installDir").GetString(); }
@@ -539,7 +539,7 @@ public sealed class MainForm : Form
             MakeShortcut(desk, dst);
             MakeShortcut(menu, dst);
 
-            // D8: the user can remove the app from Settings > Apps
+            // The user can remove the app from Settings > Apps
             using var key = Registry.CurrentUser.CreateSubKey(UninstallKey);
             key.SetValue("DisplayName", AppName);
             key.SetValue("Publisher", "Example Games LLC");
