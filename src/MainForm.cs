@@ -51,7 +51,7 @@ public sealed class MainForm : Form
     readonly Button action = new();
     readonly ProgressPanel bar = new();
     readonly System.Windows.Forms.Timer tick = new() { Interval = 500 };
-    readonly System.Collections.Concurrent.ConcurrentDictionary<string, CacheEntry> cache = new(StringComparer.OrdinalIgnoreCase);
+    readonly ConcurrentDictionary<string, CacheEntry> cache = new(StringComparer.OrdinalIgnoreCase);
 
     string installDir = null!;
     Manifest? manifest;
