@@ -28,9 +28,9 @@ public sealed class MainForm : Form
     static readonly string KeyHex = (TestMode ? Arg("--pubkey") : null) ?? PubKeyHex;
     const string AppName = "AI Digital Human Lab";
     const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\AIDigitalHumanLab";
-    const int Parallel = 8;
+    const int ParallelDownloads = 8;
 
-    static readonly Color Bg = Color.FromArgb(14, 17, 24), Panel2 = Color.FromArgb(24, 28, 38), Accent = Color.FromArgb(0, 240, 255),
+    static readonly Color Bg = Color.FromArgb(14, 17, 24), PanelBg = Color.FromArgb(24, 28, 38), Accent = Color.FromArgb(0, 240, 255),
                           Muted = Color.FromArgb(150, 160, 180), Fg = Color.FromArgb(236, 240, 248), Bad = Color.FromArgb(240, 120, 120);
 
     static readonly HttpClient Http = CreateHttp();
@@ -81,7 +81,7 @@ public sealed class MainForm : Form
 
         title.Text = AppName; title.Font = new Font("Segoe UI Semibold", 20f); title.ForeColor = Fg; title.SetBounds(28, 22, 540, 40);
         status.Font = new Font("Segoe UI", 11f); status.ForeColor = Fg; status.SetBounds(30, 74, 540, 24);
-        bar.SetBounds(30, 108, 540, 14); bar.Track = Panel2; bar.Fill = Accent;
+        bar.SetBounds(30, 108, 540, 14); bar.Track = PanelBg; bar.Fill = Accent;
         detail.ForeColor = Muted; detail.SetBounds(30, 128, 540, 22);
         pathLabel.ForeColor = Muted; pathLabel.SetBounds(30, 168, 440, 22); pathLabel.AutoEllipsis = true;
         changeLink.Text = "Change"; changeLink.LinkColor = Accent; changeLink.SetBounds(476, 168, 90, 22);
@@ -118,7 +118,7 @@ public sealed class MainForm : Form
         changeLink.Visible = m == Mode.NeedInstall;
         action.Enabled = m != Mode.Busy;
         action.Text = m switch { Mode.NeedInstall => "Install", Mode.Busy => "Working…", Mode.Error => "Retry", _ => "Play" };
-        action.BackColor = m == Mode.Busy ? Panel2 : Accent;
+        action.BackColor = m == Mode.Busy ? PanelBg : Accent;
         action.ForeColor = m == Mode.Busy ? Muted : Color.Black;
         if (m != Mode.Busy) { tick.Stop(); if (m is Mode.Ready or Mode.Offline) bar.Value = 1f; }
         version.Text = "Launcher " + SelfVersion.ToString(3) + (manifest is null ? "" : " · Game " + manifest.Version);
@@ -223,7 +223,7 @@ public sealed class MainForm : Form
 
                 SetMode(Mode.Busy, first ? "Downloading the game…" : "Updating to " + manifest.Version + "…", "");
                 lastDone = done; lastTick = DateTime.UtcNow; speed = 0; tick.Start();
-                using var gate = new SemaphoreSlim(Parallel);
+                using var gate = new SemaphoreSlim(ParallelDownloads);
                 try { await Task.WhenAll(todo.OrderByDescending(f => f.Size).Select(f =>
                         Task.Run(async () => { await gate.WaitAsync(ct); try { await DownloadOne(f, ct); } finally { gate.Release(); } }, ct))); }
                 finally { tick.Stop(); SaveCache(); }
@@ -571,9 +571,9 @@ public sealed class MainForm : Form
         { Close(); return; }
         try
         {
-            foreach (var dir2 in new[] { Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
-                                         Environment.GetFolderPath(Environment.SpecialFolder.Programs) })
-            { string lnk = Path.Combine(dir2, AppName + ".lnk"); if (File.Exists(lnk)) File.Delete(lnk); }
+            foreach (var shortcutDir in new[] { Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
+                                                Environment.GetFolderPath(Environment.SpecialFolder.Programs) })
+            { string lnk = Path.Combine(shortcutDir, AppName + ".lnk"); if (File.Exists(lnk)) File.Delete(lnk); }
             Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, false);
             // Our own settings go last
             if (Directory.Exists(ConfigDir)) Directory.Delete(ConfigDir, true);
